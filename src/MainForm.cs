@@ -13,7 +13,7 @@ public sealed class MainForm : Form
     private readonly DataTable _table;
     private readonly BindingSource _bs = new();
     private readonly DataGridView _grid = new();
-    private readonly TextBox _search = new() { Width = 260, PlaceholderText = "Search…", Margin = new Padding(24, 5, 3, 3) };
+    private readonly TextBox _search = new() { Width = 260, Margin = new Padding(24, 5, 3, 3) };
 
     private bool _dirty;
     private bool _suppress;

@@ -1,0 +1,32 @@
+using System.Globalization;
+using Keykey.Forms;
+using Keykey.Models;
+using Keykey.Services;
+using Xunit;
+
+namespace Keykey.Tests;
+
+public class MainFormTests
+{
+    private static bool IsDateCode(object value) =>
+        DateTime.TryParseExact(value as string, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
+
+    [Fact]
+    public void GridEditsStampCreatedAndModified()
+    {
+        const string old = "2020-01-01 00:00:00";
+        var table = CsvService.Parse($"Service,Created,Modified\r\nMail,{old},{old}\r\n");
+        using var form = new MainForm(new Session(table, "master"));
+
+        var added = table.NewRow();
+        Assert.True(IsDateCode(added["Created"]));
+        Assert.Equal(added["Created"], added["Modified"]);
+
+        var existing = table.Rows[0];
+        existing["Username"] = "alice";
+        Assert.Equal(old, existing["Created"]);
+        Assert.NotEqual(old, existing["Modified"]);
+        Assert.True(IsDateCode(existing["Modified"]));
+    }
+
+}
