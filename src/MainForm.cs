@@ -107,8 +107,8 @@ public sealed class MainForm : Form
         };
         _grid.EditingControlShowing += delegate (object? _, DataGridViewEditingControlShowingEventArgs e)
         {
-            // show the real password in the inline editor
-            if (!_showpass && _grid.CurrentCell is { } c && _grid.Columns[c.ColumnIndex].Name == nameof(Account.Password) && e.Control is TextBox tb)
+            // show the real value in the inline editor, not the masked password or the shortened first line
+            if (_grid.CurrentCell is { } c && KeyColumns.Contains(_grid.Columns[c.ColumnIndex].Name) && e.Control is TextBox tb)
             {
                 tb.Text = c.Value as string ?? "";
             }

@@ -29,4 +29,17 @@ public class MainFormTests
         Assert.True(IsDateCode(existing["Modified"]));
     }
 
+    [Fact]
+    public void InlineEditorShowsTheWholeMultiLineValue()
+    {
+        var table = CsvService.Parse("Note\r\n\"one\ntwo\"\r\n");
+        using var form = new MainForm(new Session(table, "master"));
+        form.Show();
+        var grid = form.Controls[0].Controls.OfType<DataGridView>().Single();
+
+        grid.CurrentCell = grid["Note", 0];
+        grid.BeginEdit(false);
+
+        Assert.Equal("one\ntwo", grid.EditingControl.Text);
+    }
 }
