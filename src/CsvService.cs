@@ -101,8 +101,8 @@ public static class CsvService
         for (int i = 0; i < text.Length; i++)
         {
             char ch = text[i];
-            bool crlf = ch == '\r' && i + 1 < text.Length && text[i + 1] == '\n';
-            if (quoted && ch == '"' && i + 1 < text.Length && text[i + 1] == '"')
+            char next = i + 1 < text.Length ? text[i + 1] : '\0';
+            if (quoted && ch == '"' && next == '"')
             {
                 field.Append('"');
                 i++;
@@ -114,7 +114,7 @@ public static class CsvService
             }
             else if (ch is '\r' or '\n')
             {
-                i += crlf ? 1 : 0;
+                i += ch == '\r' && next == '\n' ? 1 : 0;
                 if (quoted)
                 {
                     field.Append('\n');
