@@ -159,10 +159,10 @@ public sealed class MainForm : Form
                 return;
             }
 
-            // Line breaks are normalized to "\n" before comparing, so CRLF from the editor alone
+            // Line breaks on both sides are normalized to "\n" before comparing, so CRLF alone
             // does not count as a change.
             string updated = editor.Value.Replace("\r\n", "\n");
-            if (updated != current)
+            if (updated != current.Replace("\r\n", "\n"))
             {
                 cell.Value = updated;
             } // unchanged → no edit, no Modified bump
