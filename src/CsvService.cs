@@ -14,7 +14,7 @@ public static class CsvService
         nameof(Account.Password), nameof(Account.Security), nameof(Account.Note), "Created", "Modified",
     ];
 
-    public static string DateCode(DateTime time) => time.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+    public static string FormatDate(DateTime time) => time.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
 
     /// <summary>
     /// Reads CSV whose first record is the header. Header names are matched to Columns in any order

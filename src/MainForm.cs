@@ -236,7 +236,7 @@ public sealed class MainForm : Form
     /// Dates use the CSV service's format, so stamped values match the ones read from and written
     /// to files.
     /// </summary>
-    private static string Now() => CsvService.DateCode(DateTime.Now);
+    private static string Now() => CsvService.FormatDate(DateTime.Now);
 
     private void CommitEdits()
     {

@@ -8,7 +8,7 @@ namespace Keykey.Tests;
 
 public class MainFormTests
 {
-    private static bool IsDateCode(object value) =>
+    private static bool IsFormattedDate(object value) =>
         DateTime.TryParseExact(value as string, "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture, DateTimeStyles.None, out _);
 
     [Fact]
@@ -19,14 +19,14 @@ public class MainFormTests
         using var form = new MainForm(new Session(table, "master"));
 
         var added = table.NewRow();
-        Assert.True(IsDateCode(added["Created"]));
+        Assert.True(IsFormattedDate(added["Created"]));
         Assert.Equal(added["Created"], added["Modified"]);
 
         var existing = table.Rows[0];
         existing["Username"] = "alice";
         Assert.Equal(old, existing["Created"]);
         Assert.NotEqual(old, existing["Modified"]);
-        Assert.True(IsDateCode(existing["Modified"]));
+        Assert.True(IsFormattedDate(existing["Modified"]));
     }
 
     [Fact]
